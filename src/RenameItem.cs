@@ -1,0 +1,16 @@
+using System.Windows.Forms;
+using Autodesk.Revit.DB;
+
+namespace Dorridor.Views
+{
+    /// <summary>
+    /// Pairs a Revit type element with its current and proposed name for a rename list.
+    /// </summary>
+    public class RenameItem
+    {
+        public string OldName { get; set; }
+        public string NewName { get; set; }
+        public bool IsValid { get; set; }
+        public Autodesk.Revit.DB.Element TypeElement { get; set; }
+    }
+}
