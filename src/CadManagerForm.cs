@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Dorridor.Commands;
+using View = Autodesk.Revit.DB.View;
 
 namespace Dorridor.Views
 {
