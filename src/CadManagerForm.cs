@@ -100,6 +100,8 @@ namespace Dorridor.Views
             Panel panelButtons = new Panel();
             panelButtons.Dock = DockStyle.Bottom;
             panelButtons.Height = 60;
+            // The panel takes the form's width before the Close button is anchored to its right edge.
+            panelButtons.Width = this.ClientSize.Width;
             panelButtons.BackColor = Color.FromArgb(235, 237, 240);
 
             _btnGoToView = new Button();

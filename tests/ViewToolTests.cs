@@ -78,7 +78,7 @@ namespace Dorridor.Tests
 
             var sheets = model.All<ViewSheet>().ToList();
             Assert.Equal(new[] { "X_01:SD-SB-02", "X_02:SD-SB-03" }, sheets.Select(s => $"{s.SheetNumber}:{s.Name}"));
-            var viewport = model.All<Viewport>().Single(v => v.SheetId == sheets[0].Id);
+            var viewport = model.All<Viewport>().Single(v => v.OwnerViewId == sheets[0].Id);
             Assert.Equal(views[0].Id, viewport.ViewId);
             Assert.Equal(841 / 2.0, viewport.GetBoxCenter().X * 304.8, 3);
             Assert.Equal("Đã tạo 2 View và 2 Sheet. Bỏ qua 0 ScopeBox (tên hoặc số hiệu đã tồn tại).", dialogs.Messages[0]);

@@ -25,7 +25,7 @@
 //     RevitLinkType: the linked file, relative to the model file); "origin" [x,y,z] and "rotation"
 //     (placement of ImportInstance and RevitLinkInstance); "point" [x,y,z] and "rotation"
 //     (LocationPoint); "curve" [[x,y,z],[x,y,z]] (LocationCurve); "box" [[min],[max]] (bounding box);
-//     "viewId" (Viewport).
+//     "viewId" (Viewport); "creator" (who made the element, in a workshared model).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -148,10 +148,7 @@ namespace Autodesk.Revit.DB
         public Transaction(Document document, string name)
         {
             _doc = document;
-            Name = name;
         }
-
-        public string Name { get; }
 
         public TransactionStatus Start()
         {
@@ -221,8 +218,6 @@ namespace Autodesk.Revit.DB
     public class WorksharingTooltipInfo
     {
         public string Creator { get; internal set; }
-        public string Owner { get; internal set; }
-        public string LastChangedBy { get; internal set; }
     }
 
     public static class WorksharingUtils
@@ -231,7 +226,7 @@ namespace Autodesk.Revit.DB
         {
             if (!document.IsWorkshared) throw new ArgumentException("The document is not workshared.", nameof(document));
             Element e = document.GetElement(elementId);
-            return new WorksharingTooltipInfo { Creator = e.Str("creator"), Owner = e.Str("owner"), LastChangedBy = e.Str("lastChangedBy") };
+            return new WorksharingTooltipInfo { Creator = e.Str("creator") };
         }
     }
 

@@ -28,7 +28,6 @@ namespace Autodesk.Revit.DB
     public class ElementSet : IEnumerable<Element>
     {
         private readonly List<Element> _items = new List<Element>();
-        public void Insert(Element element) => _items.Add(element);
         public IEnumerator<Element> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -49,7 +48,8 @@ namespace Autodesk.Revit.DB
 
         public virtual string Name
         {
-            get => Str("name") ?? "";
+            // An unnamed instance is called by its type's name, as in Revit.
+            get => Str("name") ?? Document.GetElement(GetTypeId())?.Name ?? "";
             set
             {
                 Document.CheckTransaction();
@@ -136,7 +136,6 @@ namespace Autodesk.Revit.DB
     public class ParameterSet : IEnumerable
     {
         private readonly List<Parameter> _items = new List<Parameter>();
-        public int Size => _items.Count;
         public bool Insert(Parameter item) { _items.Add(item); return true; }
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
@@ -206,10 +205,8 @@ namespace Autodesk.Revit.DB
 
     public enum BuiltInParameter
     {
-        INVALID = -1,
         ALL_MODEL_MARK = -1001203,
         ALL_MODEL_INSTANCE_COMMENTS = -1010106,
-        ALL_MODEL_TYPE_NAME = -1002002,
         IMPORT_BACKGROUND = -1002404,
         CEILING_HEIGHTABOVELEVEL_PARAM = -1007600,
         VIEWER_VOLUME_OF_INTEREST_CROP = -1006960,
@@ -230,7 +227,6 @@ namespace Autodesk.Revit.DB
         {
             [BuiltInParameter.ALL_MODEL_MARK] = "Mark",
             [BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS] = "Comments",
-            [BuiltInParameter.ALL_MODEL_TYPE_NAME] = "Type Name",
             [BuiltInParameter.IMPORT_BACKGROUND] = "Draw Layer",
             [BuiltInParameter.CEILING_HEIGHTABOVELEVEL_PARAM] = "Height Offset From Level",
             [BuiltInParameter.VIEWER_VOLUME_OF_INTEREST_CROP] = "Scope Box",
@@ -287,7 +283,6 @@ namespace Autodesk.Revit.DB
         public StorageType StorageType { get; }
         public bool IsReadOnly { get; }
         public bool HasValue => Value != null && (StorageType != StorageType.String || (string)Value != "");
-        public Element Element => _owner;
 
         public string AsString() => StorageType == StorageType.String ? (string)Value : null;
         public int AsInteger() => StorageType == StorageType.Integer ? (int)Value : 0;

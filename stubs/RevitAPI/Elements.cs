@@ -209,7 +209,6 @@ namespace Autodesk.Revit.DB
     public class Viewport : Element
     {
         public ElementId ViewId => IdOf("viewId");
-        public ElementId SheetId => OwnerViewId;
         public XYZ GetBoxCenter() => ToXYZ(Data["point"]);
 
         public static Viewport Create(Document document, ElementId viewSheetId, ElementId viewId, XYZ point)

@@ -16,10 +16,7 @@ namespace Autodesk.Revit.DB
         public double Y { get; }
         public double Z { get; }
 
-        public XYZ Add(XYZ p) => new XYZ(X + p.X, Y + p.Y, Z + p.Z);
         public double DistanceTo(XYZ p) => Math.Sqrt((X - p.X) * (X - p.X) + (Y - p.Y) * (Y - p.Y) + (Z - p.Z) * (Z - p.Z));
-        public bool IsAlmostEqualTo(XYZ p) => DistanceTo(p) < 1e-9;
-        public override string ToString() => $"({X}, {Y}, {Z})";
     }
 
     public class UV
@@ -52,8 +49,8 @@ namespace Autodesk.Revit.DB
     public class Transform
     {
         public XYZ Origin { get; set; } = XYZ.Zero;
-        public XYZ BasisX { get; private set; } = new XYZ(1, 0, 0);
-        public XYZ BasisY { get; private set; } = new XYZ(0, 1, 0);
+        private XYZ BasisX { get; set; } = new XYZ(1, 0, 0);
+        private XYZ BasisY { get; set; } = new XYZ(0, 1, 0);
 
         public static Transform CreateRotation(XYZ axis, double angle)
         {
@@ -85,7 +82,6 @@ namespace Autodesk.Revit.DB
     public class CurveArray : IEnumerable
     {
         private readonly List<Curve> _items = new List<Curve>();
-        public int Size => _items.Count;
         public void Append(Curve curve) => _items.Add(curve);
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
@@ -93,7 +89,6 @@ namespace Autodesk.Revit.DB
     public class ModelCurveArray : IEnumerable
     {
         private readonly List<ModelCurve> _items = new List<ModelCurve>();
-        public int Size => _items.Count;
         public void Append(ModelCurve curve) => _items.Add(curve);
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
