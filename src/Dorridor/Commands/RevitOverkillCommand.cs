@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using Dorridor.Utilities;
 using View = Autodesk.Revit.DB.View;
 
 namespace Dorridor.Commands
@@ -71,12 +72,12 @@ namespace Dorridor.Commands
             switch (e.Location)
             {
                 case LocationCurve lc:
-                    return "C" + RoomSeparatorSyncCommand.LineKey(lc.Curve);
+                    return "C" + GeometryKey.Line(lc.Curve);
                 case LocationPoint lp:
-                    return "P" + RoomSeparatorSyncCommand.PointKey(lp.Point) + ";" + lp.Rotation.ToString("F4", CultureInfo.InvariantCulture);
+                    return "P" + GeometryKey.Point(lp.Point) + ";" + lp.Rotation.ToString("F4", CultureInfo.InvariantCulture);
             }
             BoundingBoxXYZ box = e.get_BoundingBox(null);
-            return box == null ? null : "B" + RoomSeparatorSyncCommand.PointKey(box.Min) + ";" + RoomSeparatorSyncCommand.PointKey(box.Max);
+            return box == null ? null : "B" + GeometryKey.Point(box.Min) + ";" + GeometryKey.Point(box.Max);
         }
     }
 }

@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using Dorridor.Utilities;
 
 namespace Dorridor.Commands
 {
@@ -125,20 +126,8 @@ namespace Dorridor.Commands
 
         private static bool SameLines(List<CurveElement> lines, List<Line> outline)
         {
-            var have = new HashSet<string>(lines.Select(l => LineKey(l.GeometryCurve)));
-            return lines.Count == outline.Count && outline.All(l => have.Contains(LineKey(l)));
-        }
-
-        // Ends rounded and put in order, so a line drawn the other way round still matches.
-        internal static string LineKey(Curve curve)
-        {
-            string a = PointKey(curve.GetEndPoint(0)), b = PointKey(curve.GetEndPoint(1));
-            return string.CompareOrdinal(a, b) <= 0 ? a + ";" + b : b + ";" + a;
-        }
-
-        internal static string PointKey(XYZ p)
-        {
-            return string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:F4},{1:F4},{2:F4}", p.X, p.Y, p.Z);
+            var have = new HashSet<string>(lines.Select(l => GeometryKey.Line(l.GeometryCurve)));
+            return lines.Count == outline.Count && outline.All(l => have.Contains(GeometryKey.Line(l)));
         }
     }
 }
