@@ -402,9 +402,9 @@ namespace Dorridor.Views
                         if (ignoreCase)
                         {
                             // string.Replace has no case-insensitive overload in .NET Framework,
-                            // so the literal text is escaped and replaced through Regex; "$" in
-                            // the replacement is still read as a substitution token here.
-                            newVal = Regex.Replace(currentVal, Regex.Escape(findStr), replaceStr, RegexOptions.IgnoreCase);
+                            // so the literal text is escaped and replaced through Regex; the
+                            // evaluator keeps "$" in the replacement literal.
+                            newVal = Regex.Replace(currentVal, Regex.Escape(findStr), m => replaceStr, RegexOptions.IgnoreCase);
                         }
                         else
                         {

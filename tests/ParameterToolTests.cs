@@ -70,6 +70,26 @@ namespace Dorridor.Tests
         }
 
         [Fact]
+        public void FindReplace_PlainTextIgnoringCase_KeepsDollarSignsLiteral()
+        {
+            var model = new TestModel().Open();
+            var dialogs = new Dialogs();
+            model.Run(new FindReplaceParamsCommand(), dialogs.Then(form =>
+            {
+                var categories = Dialogs.Field<ListBox>(form, "_listCategory");
+                categories.ClearSelected();
+                categories.SelectedItem = "Walls";
+                Dialogs.Field<ListBox>(form, "_listParameter").SelectedItem = "Comments";
+                Dialogs.Field<TextBox>(form, "_txtFind").Text = "ngoài";
+                Dialogs.Field<TextBox>(form, "_txtReplace").Text = "$0.00 $$";
+                Dialogs.Click(form, "_btnApply");
+                Dialogs.Click(form, "_btnCancel");
+            }, dialogs.Reply(DialogResult.Yes), dialogs.Ok));
+
+            Assert.Equal("Tường $0.00 $$", model.Param(62, "Comments"));
+        }
+
+        [Fact]
         public void MarkCommentsSync_CopiesMarkToCommentsInTheActiveView()
         {
             var model = new TestModel().Open();
