@@ -355,13 +355,14 @@ namespace Dorridor.Views
             if (keyIndex == -1) return null;
             int colon = json.IndexOf(":", keyIndex);
             if (colon == -1) return null;
-            // Reads up to the next quote, so an escaped quote written by SaveSettings ends the
-            // value early and the backslash stays in the text.
+            // SaveSettings writes each key on its own line and escapes only the quotes inside, so
+            // the value runs to the last quote on its line and only \" is turned back.
             int quote1 = json.IndexOf("\"", colon);
             if (quote1 == -1) return null;
-            int quote2 = json.IndexOf("\"", quote1 + 1);
-            if (quote2 == -1) return null;
-            return json.Substring(quote1 + 1, quote2 - quote1 - 1);
+            int lineEnd = json.IndexOf('\n', quote1);
+            int quote2 = json.LastIndexOf('"', lineEnd == -1 ? json.Length - 1 : lineEnd);
+            if (quote2 <= quote1) return null;
+            return json.Substring(quote1 + 1, quote2 - quote1 - 1).Replace("\\\"", "\"");
         }
 
         private int ParseJsonInt(string json, string key)

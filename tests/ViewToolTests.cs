@@ -85,6 +85,31 @@ namespace Dorridor.Tests
         }
 
         [Fact]
+        public void ShopDrawing_ReopensWithThePrefixAndCodeAsTyped()
+        {
+            var model = new TestModel().Open();
+            var shown = new System.Collections.Generic.List<string>();
+            Dialogs Retype(string prefix, string code)
+            {
+                var dialogs = new Dialogs();
+                return dialogs.Then(f =>
+                {
+                    var form = (ShopDrawingByScopeBoxForm)f;
+                    shown.Add($"{form.txtA.Text}|{form.txtB.Text}");
+                    form.txtA.Text = prefix;
+                    form.txtB.Text = code;
+                    form.chkCreateSheet.Checked = false;
+                    form.btnCreate.PerformClick();
+                }, dialogs.Ok);
+            }
+
+            model.Run(new ShopDrawingByScopeBoxCommand(), Retype("MB 12\"", "B\"1"));
+            model.Run(new ShopDrawingByScopeBoxCommand(), Retype(@"A\B", @"A\"));
+            model.Run(new ShopDrawingByScopeBoxCommand(), Retype("SD", "X"));
+            Assert.Equal(new[] { "MB 12\"|B\"1", @"A\B|A\" }, shown.Skip(1));
+        }
+
+        [Fact]
         public void ShopDrawing_WithoutSheets_AndNamesInUseAreSkipped()
         {
             var model = new TestModel().Open();
