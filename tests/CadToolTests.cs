@@ -59,6 +59,35 @@ namespace Dorridor.Tests
         }
 
         [Fact]
+        public void UpdateCeilingHeight_ReadsOnlyModelSpaceTexts_WithUnicodeEscapes()
+        {
+            var model = new TestModel();
+            string[] pairs =
+            {
+                "0", "SECTION", "2", "BLOCKS", "0", "BLOCK", "2", "TAG",
+                "0", "TEXT", "10", "1500.0", "20", "1500.0", "1", "CH+1234", "0", "ENDBLK", "0", "ENDSEC",
+                "0", "SECTION", "2", "ENTITIES",
+                "0", "TEXT", "10", "5500.0", "20", "1500.0", "1", @"TR\U+1EA6N CH+2800",
+                "0", "TEXT", "67", "1", "10", "9500.0", "20", "1500.0", "1", "CH+2222",
+                "0", "ENDSEC", "0", "EOF"
+            };
+            File.WriteAllLines(Path.Combine(model.Dir, "sample-ceiling.dxf"), pairs);
+            model.Open();
+
+            var dialogs = new Dialogs();
+            string[] proposed = null;
+            model.Run(new UpdateCeilingHeightByCadCommand(), dialogs.Then(form =>
+            {
+                var grid = Dialogs.Field<DataGridView>(form, "_gridCeilings");
+                proposed = grid.Rows.Cast<DataGridViewRow>().Select(r => $"{r.Cells["Proposed"].Value}").ToArray();
+                Dialogs.Click(form, "_btnUpdate");
+            }, dialogs.Ok));
+
+            Assert.Equal(new[] { "N/A", "2800", "N/A" }, proposed);
+            Assert.Equal(2800, model.Get<Element>(42).get_Parameter(BuiltInParameter.CEILING_HEIGHTABOVELEVEL_PARAM).AsDouble() * 304.8, 3);
+        }
+
+        [Fact]
         public void DxfReader_ReadsTextAndMTextWithoutFormatting()
         {
             var texts = DxfTextReader.Read(HeightsDxf);

@@ -17,8 +17,8 @@ namespace Dorridor.Utilities
     }
 
     /// <summary>
-    /// Reads the texts of an ASCII DXF file. Revit's API gives no access to text inside a CAD link,
-    /// so the linked file is read directly.
+    /// Reads the model space texts of an ASCII DXF file (its ENTITIES section). Revit's API gives no
+    /// access to text inside a CAD link, so the linked file is read directly.
     /// </summary>
     public static class DxfTextReader
     {
@@ -29,6 +29,8 @@ namespace Dorridor.Utilities
             DxfText current = null;
             bool isMText = false;
             string mtextStart = "";
+            string entity = "";
+            bool inEntities = false;
 
             // A DXF file is a list of pairs: a group code line, then its value line.
             for (int i = 0; i + 1 < lines.Length; i += 2)
@@ -38,9 +40,16 @@ namespace Dorridor.Utilities
                 if (code == "0")
                 {
                     Finish(texts, current, isMText, mtextStart);
-                    isMText = value.Trim() == "MTEXT";
-                    current = isMText || value.Trim() == "TEXT" ? new DxfText { Text = "" } : null;
+                    entity = value.Trim();
+                    if (entity == "ENDSEC") inEntities = false;
+                    isMText = entity == "MTEXT";
+                    current = inEntities && (isMText || entity == "TEXT") ? new DxfText { Text = "" } : null;
                     mtextStart = "";
+                }
+                else if (code == "2" && entity == "SECTION")
+                {
+                    // Block definitions hold texts in the block's own coordinates; only ENTITIES is the drawing.
+                    inEntities = value.Trim() == "ENTITIES";
                 }
                 else if (current != null)
                 {
@@ -51,6 +60,8 @@ namespace Dorridor.Utilities
                         case "1": current.Text = value; break;
                         // MTEXT longer than 250 characters comes in chunks of code 3 before the last one.
                         case "3": mtextStart += value; break;
+                        // 67 = 1 puts the text on a paper space layout.
+                        case "67": if (value.Trim() == "1") current = null; break;
                     }
                 }
             }
@@ -61,7 +72,11 @@ namespace Dorridor.Utilities
         private static void Finish(List<DxfText> texts, DxfText text, bool isMText, string mtextStart)
         {
             if (text == null) return;
-            if (isMText) text.Text = StripMTextCodes(mtextStart + text.Text);
+            if (isMText) text.Text = mtextStart + text.Text;
+            // DXF of AutoCAD 2004 and older writes letters outside its code page as \U+XXXX.
+            text.Text = Regex.Replace(text.Text, @"\\U\+([0-9A-Fa-f]{4})",
+                m => ((char)System.Convert.ToInt32(m.Groups[1].Value, 16)).ToString());
+            if (isMText) text.Text = StripMTextCodes(text.Text);
             texts.Add(text);
         }
 
