@@ -64,6 +64,25 @@ namespace Dorridor.Tests
         }
 
         [Fact]
+        public void RoomSeparatorSync_DeletesTheLinesOfTheLastColumns_ThenFindsNothing()
+        {
+            var model = new TestModel().Open();
+            model.Run(new RoomSeparatorSyncCommand(), new Dialogs().Then(f => f.DialogResult = DialogResult.OK));
+            model.Doc.Save();
+            model.Edit("sample-structure.json", elements => elements.RemoveAll(e => e.ContainsKey("uniqueId") && ((string)e["uniqueId"]).StartsWith("col-")));
+            model.Open();
+
+            var dialogs = new Dialogs();
+            Assert.Equal(Result.Succeeded, model.Run(new RoomSeparatorSyncCommand(), dialogs.Then(dialogs.Ok)));
+            Assert.EndsWith("Tạo mới: 0\n- Cập nhật: 0\n- Xóa: 3", dialogs.Messages[0]);
+            Assert.Empty(Separators(model));
+
+            dialogs = new Dialogs();
+            Assert.Equal(Result.Cancelled, model.Run(new RoomSeparatorSyncCommand(), dialogs.Then(dialogs.Ok)));
+            Assert.StartsWith("Không tìm thấy Revit Link", dialogs.Messages[0]);
+        }
+
+        [Fact]
         public void Overkill_DeletesDuplicatesKeepingTheLowestId()
         {
             var model = new TestModel().Open();

@@ -33,17 +33,18 @@ namespace Dorridor.Commands
             }
 
             Dictionary<string, List<Line>> wanted = GetColumnOutlines(doc, level.Elevation);
-            if (wanted.Count == 0)
-            {
-                MessageBox.Show("Không tìm thấy Revit Link hoặc cột kết cấu nào cắt qua Level của View hiện hành.", "Thông báo", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                return Result.Cancelled;
-            }
-
             Dictionary<string, List<CurveElement>> existing = new FilteredElementCollector(doc, view.Id)
                 .OfCategory(BuiltInCategory.OST_RoomSeparationLines).OfType<CurveElement>()
                 .Where(c => (c.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS)?.AsString() ?? "").StartsWith(KeyPrefix))
                 .GroupBy(c => c.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS).AsString())
                 .ToDictionary(g => g.Key, g => g.ToList());
+
+            // Keyed lines whose columns are all gone still need this run to delete them.
+            if (wanted.Count == 0 && existing.Count == 0)
+            {
+                MessageBox.Show("Không tìm thấy Revit Link hoặc cột kết cấu nào cắt qua Level của View hiện hành.", "Thông báo", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return Result.Cancelled;
+            }
 
             int created = 0, updated = 0, deleted = 0;
             using (Transaction t = new Transaction(doc, "Dorridor - Đồng bộ Room Separator"))
