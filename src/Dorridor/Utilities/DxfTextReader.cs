@@ -72,11 +72,10 @@ namespace Dorridor.Utilities
         private static void Finish(List<DxfText> texts, DxfText text, bool isMText, string mtextStart)
         {
             if (text == null) return;
-            if (isMText) text.Text = mtextStart + text.Text;
             // DXF of AutoCAD 2004 and older writes letters outside its code page as \U+XXXX.
-            text.Text = Regex.Replace(text.Text, @"\\U\+([0-9A-Fa-f]{4})",
+            string plain = Regex.Replace(isMText ? mtextStart + text.Text : text.Text, @"\\U\+([0-9A-Fa-f]{4})",
                 m => ((char)System.Convert.ToInt32(m.Groups[1].Value, 16)).ToString());
-            if (isMText) text.Text = StripMTextCodes(text.Text);
+            text.Text = isMText ? StripMTextCodes(plain) : plain;
             texts.Add(text);
         }
 
