@@ -37,6 +37,18 @@ namespace Dorridor.Tests
             Assert.Equal("Đã đổi tên thành công 3/4 types.", dialogs.Messages[1]);
         }
 
+        // Picks Walls and one parameter in the Find & Replace dialog, then applies the replacement.
+        private static void ReplaceOnWalls(Form form, string parameter, string find, string replace)
+        {
+            var categories = Dialogs.Field<ListBox>(form, "_listCategory");
+            categories.ClearSelected();
+            categories.SelectedItem = "Walls";
+            Dialogs.Field<ListBox>(form, "_listParameter").SelectedItem = parameter;
+            Dialogs.Field<TextBox>(form, "_txtFind").Text = find;
+            Dialogs.Field<TextBox>(form, "_txtReplace").Text = replace;
+            Dialogs.Click(form, "_btnApply");
+        }
+
         [Fact]
         public void FindReplace_ReplacesPlainTextThenByRegex()
         {
@@ -44,21 +56,9 @@ namespace Dorridor.Tests
             var dialogs = new Dialogs();
             Result result = model.Run(new FindReplaceParamsCommand(), dialogs.Then(form =>
             {
-                var categories = Dialogs.Field<ListBox>(form, "_listCategory");
-                categories.ClearSelected();
-                categories.SelectedItem = "Walls";
-                Dialogs.Field<ListBox>(form, "_listParameter").SelectedItem = "Comments";
-                Dialogs.Field<TextBox>(form, "_txtFind").Text = "NGOÀI";
-                Dialogs.Field<TextBox>(form, "_txtReplace").Text = "trong";
-                Dialogs.Click(form, "_btnApply");
-
-                categories.ClearSelected();
-                categories.SelectedItem = "Walls";
-                Dialogs.Field<ListBox>(form, "_listParameter").SelectedItem = "Mark";
+                ReplaceOnWalls(form, "Comments", "NGOÀI", "trong");
                 Dialogs.Field<CheckBox>(form, "_chkRegex").Checked = true;
-                Dialogs.Field<TextBox>(form, "_txtFind").Text = @"^W(\d)$";
-                Dialogs.Field<TextBox>(form, "_txtReplace").Text = "T-$1";
-                Dialogs.Click(form, "_btnApply");
+                ReplaceOnWalls(form, "Mark", @"^W(\d)$", "T-$1");
                 Dialogs.Click(form, "_btnCancel");
             }, dialogs.Reply(DialogResult.Yes), dialogs.Ok, dialogs.Reply(DialogResult.Yes), dialogs.Ok));
 
@@ -76,13 +76,7 @@ namespace Dorridor.Tests
             var dialogs = new Dialogs();
             model.Run(new FindReplaceParamsCommand(), dialogs.Then(form =>
             {
-                var categories = Dialogs.Field<ListBox>(form, "_listCategory");
-                categories.ClearSelected();
-                categories.SelectedItem = "Walls";
-                Dialogs.Field<ListBox>(form, "_listParameter").SelectedItem = "Comments";
-                Dialogs.Field<TextBox>(form, "_txtFind").Text = "ngoài";
-                Dialogs.Field<TextBox>(form, "_txtReplace").Text = "$0.00 $$";
-                Dialogs.Click(form, "_btnApply");
+                ReplaceOnWalls(form, "Comments", "ngoài", "$0.00 $$");
                 Dialogs.Click(form, "_btnCancel");
             }, dialogs.Reply(DialogResult.Yes), dialogs.Ok));
 
