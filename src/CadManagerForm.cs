@@ -29,6 +29,9 @@ namespace Dorridor.Views
         private CheckBox _chkSelectAll;
         private Label _lblSummary;
 
+        // One bold font for every link row: the grid is rebuilt on each search keystroke.
+        private static readonly Font LinkFont = new Font("Segoe UI", 9.5F, FontStyle.Bold);
+
         public CadManagerForm(UIDocument uidoc, Document doc)
         {
             _uidoc = uidoc;
@@ -304,7 +307,7 @@ namespace Dorridor.Views
                     // Index 3 is the "Kiểu" (Type) column. This depends on the order in which the
                     // columns are added in InitializeComponent.
                     _grid.Rows[rowIndex].Cells[3].Style.ForeColor = Color.Blue;
-                    _grid.Rows[rowIndex].Cells[3].Style.Font = new Font(_grid.Font, FontStyle.Bold);
+                    _grid.Rows[rowIndex].Cells[3].Style.Font = LinkFont;
                 }
                 else
                 {

@@ -40,6 +40,9 @@ namespace Dorridor.Views
         private Button _btnCancel;
         private Label _lblSummary;
 
+        // One bold font for every matched row, shared by each opening of the dialog.
+        private static readonly Font MatchedFont = new Font("Segoe UI", 9.5F, FontStyle.Bold);
+
         public List<CeilingMatchResult> CeilingsData { get; private set; }
 
         public UpdateCeilingHeightByCadForm(List<CeilingMatchResult> data)
@@ -178,7 +181,7 @@ namespace Dorridor.Views
                 {
                     matchedCount++;
                     _gridCeilings.Rows[rowIdx].Cells["Proposed"].Style.ForeColor = Color.Blue;
-                    _gridCeilings.Rows[rowIdx].Cells["Proposed"].Style.Font = new Font(_gridCeilings.Font, FontStyle.Bold);
+                    _gridCeilings.Rows[rowIdx].Cells["Proposed"].Style.Font = MatchedFont;
                 }
                 else
                 {
