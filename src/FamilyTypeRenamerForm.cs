@@ -464,6 +464,7 @@ namespace Dorridor.Views
             if (confirmResult != DialogResult.Yes) return;
 
             int successCount = 0;
+            List<RenameItem> failed = new List<RenameItem>();
 
             using (Transaction t = new Transaction(_doc, "Dorridor - Rename Family Types"))
             {
@@ -485,6 +486,25 @@ namespace Dorridor.Views
                         {
                             // Bỏ qua lỗi đổi tên cụ thể nếu Revit chặn
                             System.Console.WriteLine("Error renaming: " + ex.Message);
+                            failed.Add(item);
+                        }
+                    }
+                }
+                // A new name still held by a type renamed later in the batch is free once that
+                // type has moved on, so failed renames are tried again while any of them succeeds.
+                for (int before = failed.Count + 1; failed.Count < before; )
+                {
+                    before = failed.Count;
+                    foreach (var item in failed.ToList())
+                    {
+                        try
+                        {
+                            item.TypeElement.Name = item.NewName;
+                            successCount++;
+                            failed.Remove(item);
+                        }
+                        catch (Exception)
+                        {
                         }
                     }
                 }
