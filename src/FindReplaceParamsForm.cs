@@ -95,7 +95,7 @@ namespace Dorridor.Views
             _txtCatSearch.TextChanged += (s, e) => { UpdateCategories(); };
             topPanel.Controls.Add(_txtCatSearch);
             _listCategory = new ListBox { Location = new Point(16, 62), Size = new Size(230, 140), SelectionMode = SelectionMode.MultiExtended };
-            _listCategory.SelectedIndexChanged += CmbCategory_SelectedIndexChanged;
+            _listCategory.SelectedIndexChanged += ListCategory_SelectedIndexChanged;
             topPanel.Controls.Add(_listCategory);
 
             // Parameter Search & List
@@ -246,7 +246,7 @@ namespace Dorridor.Views
             }
         }
 
-        private void CmbCategory_SelectedIndexChanged(object sender, EventArgs e)
+        private void ListCategory_SelectedIndexChanged(object sender, EventArgs e)
         {
             UpdateParameters();
         }
