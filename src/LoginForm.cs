@@ -965,7 +965,7 @@ namespace Dorridor.Views
 
                     if (dlg == DialogResult.Yes && !string.IsNullOrEmpty(update.DownloadUrl))
                     {
-                        OpenUrlValue(update.DownloadUrl);
+                        OpenUrl(update.DownloadUrl);
                     }
                 }
                 else
@@ -980,7 +980,7 @@ namespace Dorridor.Views
             }
         }
 
-        private void OpenUrlValue(string url)
+        private void OpenUrl(string url)
         {
             try
             {
