@@ -41,11 +41,11 @@ namespace Dorridor
                 PushButtonData buttonAccount = new PushButtonData("DorriDorAccount", "Tài khoản\nDorriDor", dllPath, "Dorridor.Commands.AccountCommand");
                 // AddItem's result is cast with a pattern test, so tooltip and icons are set only
                 // when a PushButton comes back.
-                if (panel1.AddItem(buttonAccount) is PushButton rsAccount)
+                if (panel1.AddItem(buttonAccount) is PushButton pbAccount)
                 {
-                    rsAccount.ToolTip = "Đăng nhập tài khoản và quản lý thông tin bản quyền trực tuyến của bạn.";
-                    rsAccount.LargeImage = App.GetImageSource("DorriDorAccount", 32);
-                    rsAccount.Image = App.GetImageSource("DorriDorAccount", 16);
+                    pbAccount.ToolTip = "Đăng nhập tài khoản và quản lý thông tin bản quyền trực tuyến của bạn.";
+                    pbAccount.LargeImage = App.GetImageSource("DorriDorAccount", 32);
+                    pbAccount.Image = App.GetImageSource("DorriDorAccount", 16);
                 }
 
                 // Thêm nút Room Separator Sync
