@@ -145,9 +145,9 @@ namespace Dorridor.Views
             var colSelTemp = new DataGridViewCheckBoxColumn { Name = "Select", HeaderText = "Chọn", Width = 50 };
             _gridTemplates.Columns.Add(colSelTemp);
 
-            foreach (var tmp in _templates)
+            foreach (var template in _templates)
             {
-                _gridTemplates.Rows.Add(tmp, true);
+                _gridTemplates.Rows.Add(template, true);
             }
 
             var btnSelectAllTemps = new Button

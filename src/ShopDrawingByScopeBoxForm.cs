@@ -333,7 +333,7 @@ namespace Dorridor.Views
                     int lvl = ParseJsonInt(json, "level");
                     int tmpl = ParseJsonInt(json, "template");
                     int tb = ParseJsonInt(json, "titleblock");
-                    bool csh = ParseJsonBool(json, "create_sheet");
+                    bool createSheet = ParseJsonBool(json, "create_sheet");
 
                     if (pA != null) txtA.Text = pA;
                     if (pB != null) txtB.Text = pB;
@@ -343,7 +343,7 @@ namespace Dorridor.Views
                     if (tmpl >= 0 && tmpl < cmbTemplate.Items.Count) cmbTemplate.SelectedIndex = tmpl;
                     if (tb >= 0 && tb < cmbTitleBlock.Items.Count) cmbTitleBlock.SelectedIndex = tb;
                     // A missing or unreadable flag parses as true, matching the checkbox default.
-                    chkCreateSheet.Checked = csh;
+                    chkCreateSheet.Checked = createSheet;
                 }
             }
             catch { }
