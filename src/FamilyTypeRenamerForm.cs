@@ -485,7 +485,7 @@ namespace Dorridor.Views
                         catch (Exception ex)
                         {
                             // Bỏ qua lỗi đổi tên cụ thể nếu Revit chặn
-                            System.Console.WriteLine("Error renaming: " + ex.Message);
+                            Console.WriteLine("Error renaming: " + ex.Message);
                             failed.Add(item);
                         }
                     }

@@ -492,7 +492,7 @@ namespace Dorridor.Views
                     {
                         // A failure on one element is swallowed so the rest of the batch still
                         // commits in the same transaction.
-                        System.Console.WriteLine("Error setting value: " + ex.Message);
+                        Console.WriteLine("Error setting value: " + ex.Message);
                     }
                 }
                 tx.Commit();

@@ -1,4 +1,3 @@
-using System.Windows.Forms;
 using Autodesk.Revit.DB;
 
 namespace Dorridor.Views
@@ -11,6 +10,6 @@ namespace Dorridor.Views
         public string OldName { get; set; }
         public string NewName { get; set; }
         public bool IsValid { get; set; }
-        public Autodesk.Revit.DB.Element TypeElement { get; set; }
+        public Element TypeElement { get; set; }
     }
 }
