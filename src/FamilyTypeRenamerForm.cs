@@ -107,7 +107,7 @@ namespace Dorridor.Views
             _txtSeps = new TextBox[4];
             int currentY = topMargin + 3 * gap;
 
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < _cmbParams.Length; i++)
             {
                 Label lblParam = new Label { Text = $"Parameter {i+1}:", Location = new Point(leftMargin, currentY), Font = new Font(this.Font, FontStyle.Bold), AutoSize = true };
                 this.Controls.Add(lblParam);
@@ -115,7 +115,7 @@ namespace Dorridor.Views
                 this.Controls.Add(_cmbParams[i]);
                 currentY += gap;
 
-                if (i < 4)
+                if (i < _txtSeps.Length)
                 {
                     Label lblSep = new Label { Text = $"Dấu phân cách {i+1}:", Location = new Point(leftMargin + 20, currentY), ForeColor = Color.Gray, AutoSize = true };
                     this.Controls.Add(lblSep);
@@ -297,7 +297,7 @@ namespace Dorridor.Views
             }
 
             // Điền list tham số cho các cấp
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < _cmbParams.Length; i++)
             {
                 _cmbParams[i].Items.Clear();
                 foreach (var name in _paramNames)
@@ -375,12 +375,12 @@ namespace Dorridor.Views
                 separators.Clear();
 
                 // Lấy giá trị tham số và dấu phân cách của Type này
-                for (int i = 0; i < 5; i++)
+                for (int i = 0; i < _cmbParams.Length; i++)
                 {
                     string pName = _cmbParams[i].SelectedItem.ToString();
                     string val = GetParamValue(type, pName);
                     paramValues.Add(val);
-                    if (i < 4)
+                    if (i < _txtSeps.Length)
                     {
                         separators.Add(_txtSeps[i].Text);
                     }
@@ -392,13 +392,13 @@ namespace Dorridor.Views
                 // last non-empty slot. Example: values "W", "", "600" with separators "_", "-"
                 // give "W_600", using separator 1 and skipping separator 2.
                 string currentSep = "";
-                for (int i = 0; i < 5; i++)
+                for (int i = 0; i < _cmbParams.Length; i++)
                 {
                     string val = paramValues[i];
                     if (!string.IsNullOrEmpty(val))
                     {
                         newName += currentSep + val;
-                        if (i < 4)
+                        if (i < _txtSeps.Length)
                         {
                             currentSep = separators[i];
                         }
